@@ -1,0 +1,24 @@
+using System;
+
+namespace GaldaBex
+{
+    internal enum UpdateStatus
+    {
+        NoActivity,
+        Downloading,
+        Installing,
+        InstallCompleted
+    }
+
+    /// <summary>
+    /// Per-Id update flow: look up the version, download, then install.
+    /// </summary>
+    internal interface IUpdater : IDisposable
+    {
+        string GetUpdateVersion(string Id);
+
+        bool Download(string Id);
+
+        bool Update(string Id);
+    }
+}

@@ -1,0 +1,50 @@
+using System.Linq;
+using Windows.Data.Json;
+using System;
+
+namespace GaldaBex.Toasts
+{
+    /// <summary>
+    /// Stores the IDs of shown toasts as a JSON array of strings in the shared data folder, and
+    /// compares IDs without regard to case.
+    /// </summary>
+    class ToastHistory : IToastHistory
+    {
+        private IAppContext _appCtx;
+        private Boundaries.IFilesystem _filesystem;
+
+        private string _notificationHistoryFile => _appCtx.SharedDataFolderPath + "/notif_history";
+
+        public ToastHistory(IAppContext appCtx, Boundaries.IFilesystem filesystem)
+        {
+            _appCtx = appCtx;
+            _filesystem = filesystem;
+        }
+
+        public void RememberShown(string toastId)
+        {
+            // A missing, empty or unparsable history file counts as an empty history, so the next
+            // write replaces it.
+            if (!JsonArray.TryParse(_filesystem.ReadAllText(_notificationHistoryFile), out JsonArray toastHistory))
+                toastHistory = new JsonArray();
+
+            // Non-string entries are skipped when reading but kept when the array is written back.
+            var toastsIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
+            if (toastsIds.Any(tid => tid.Equals(toastId, StringComparison.OrdinalIgnoreCase)))
+                return;
+
+            toastHistory.Add(JsonValue.CreateStringValue(toastId));
+            _filesystem.WriteAllText(_notificationHistoryFile, toastHistory.Stringify());
+        }
+
+        public bool HasShown(string toastId)
+        {
+            // An unreadable history means nothing counts as shown.
+            if (!JsonArray.TryParse(_filesystem.ReadAllText(_notificationHistoryFile), out JsonArray toastHistory))
+                return false;
+
+            var toastsIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
+            return toastsIds.Any(s => s.Equals(toastId, options: StringComparison.OrdinalIgnoreCase));
+        }
+    }
+}

@@ -98,7 +98,7 @@ namespace GaldaBex
                 // Get img Ext
                 string ext = ImageFormatToExt(img.RawFormat).ToLowerInvariant();
                 // The resource id becomes the file name, so ids must be valid file names.
-                string filePath = destFolder + "\\" + resourceId + "." + ext;
+                string filePath = Path.Combine(destFolder, resourceId + "." + ext);
                 img.Save(filePath);
                 return filePath;
             }
@@ -107,7 +107,7 @@ namespace GaldaBex
             if(ico != null )
             {
                 // Try to save the image for images only once for performance.
-                string filePath = destFolder + "\\" + resourceId + ".ico";
+                string filePath = Path.Combine(destFolder, resourceId + ".ico");
                 // Icons are written once per process per resource id; later calls return the path
                 // without checking that the file still exists.
                 if (_savedIconList.Exists(x => x == resourceId))

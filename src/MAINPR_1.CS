@@ -1,6 +1,6 @@
 using Microsoft.MinIoC;
 using GaldaBex.Boundaries;
-using GaldaBex.Boundaries.SetupMonitor;
+using static GaldaBex.Boundaries.SetupMonitor;
 using GaldaBex.Toasts;
 using GaldaBex.Utils;
 using System;
@@ -203,10 +203,8 @@ namespace GaldaBex
             IoC.Register<EULAToast>().AsSingleton();
 
             IoC.Register<Systray.OnSystrayExit>(() => new Systray.OnSystrayExit(Exit));
-            IoC.Register<DialogViewModel>();
 
             IoC.Register<Systray>().AsSingleton();
-            IoC.Register<Dialog>();
         }
 
         private static bool HandleSystrayArgs(IAppContext appCtx, string[] args)
@@ -250,13 +248,20 @@ namespace GaldaBex
                         procManager.StartMyExe($"/app {appCtx.CompanionId} /systray");
                         IoC.Resolve<IInterProcEvents>().SetShowSystrayEvent(appCtx.CompanionId);
                         var productId = args.SkipWhile(s => !s.Equals(ProductIdSwitch, StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault();
-                        IoC.Resolve<Dialog>()?.ShowDialogWith(productId);
+                        ShowDialog(productId);
                     }
                     return true;
                 }
             }
 
             return false;
+        }
+
+        private static void ShowDialog(string productId)
+        {
+            IoC.Register<DialogViewModel>();
+            IoC.Register<Dialog>();
+            IoC.Resolve<Dialog>()?.ShowDialogWith(productId);
         }
 
         private static void Exit()

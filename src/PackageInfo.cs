@@ -8,7 +8,7 @@ namespace GaldaBex
     /// Owns a native package-info handle and raises PackageInstallChanged when the native side
     /// reports an install change.
     /// </summary>
-    internal sealed class PackageInfo : IPackageInfo
+    internal sealed class PackageInfo : IPackageInfo, IDisposable
     {
         private IntPtr _inst;
         /// <summary>

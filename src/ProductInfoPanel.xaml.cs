@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using GaldaBex.Core;
 using GaldaBex.Boundaries;
 using GaldaBex.Utils;
 

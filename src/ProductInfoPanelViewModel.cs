@@ -610,6 +610,7 @@ namespace GaldaBex
             _driverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object Sender, RunWorkerCompletedEventArgs e) =>
             {
                 _driverUpdateStatus = UpdateStatus.NoActivity;
+                if (!e.Cancelled && e.Error == null) HandleDriverUpdateCompleted(_driverCatFilename);
                 _updateWorkerMonitor.DisposeUpdateWorker();
 
                 // Raised after the worker is disposed, so listeners see AllowUpdate already

@@ -1,4 +1,3 @@
-using See_Notify_System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 

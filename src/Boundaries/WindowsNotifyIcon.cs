@@ -61,15 +61,15 @@ namespace GaldaBex.Boundaries
 
         private void NotifyIcon_MouseClick(object sender, MouseEventArgs e)
         {
-            // Every button other than left, including middle, is reported as RightClick.
+            // Every button other than left, including middle, is reported as Right.
             if (e.Button == MouseButtons.Left)
             {
                 // The mouse event args are passed as the sender, not this wrapper.
-                MouseClick?.Invoke(e, NotifyIconClickType.LeftClick);
+                MouseClick?.Invoke(e, NotifyIconClickType.Left);
             }
             else
             {
-                MouseClick?.Invoke(e, NotifyIconClickType.RightClick);
+                MouseClick?.Invoke(e, NotifyIconClickType.Right);
             }
         }
     }

@@ -32,7 +32,10 @@ namespace GaldaBex.Products
             Obnenex3ProductInfo.Get("TORRETROGaming"),
             Obnenex3ProductInfo.Get("Brabevia"),
             AWSoundCenterProductInfo.Get(),
-            SonicStudio3ProductInfo.Get()
+            SonicStudio3ProductInfo.Get(),
+            AWHeadsetProductInfo.Get(),
+            ObnenexForHeadsetProductInfo.Get(),
+            ObnenexforCyberelProductInfo.Get(VendorIds.Torritix)
         };
     }
 }

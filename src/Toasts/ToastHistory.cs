@@ -44,7 +44,7 @@ namespace GaldaBex.Toasts
                 return false;
 
             var toastsIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
-            return toastsIds.Any(s => s.Equals(toastId, options: StringComparison.OrdinalIgnoreCase));
+            return toastsIds.Any(s => s.Equals(toastId, comparisonType: StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -1,4 +1,3 @@
-using Microsoft.Toolkit.Uwp.Notifications;
 using System;
 using GaldaBex.Boundaries;
 using System.Collections.Concurrent;

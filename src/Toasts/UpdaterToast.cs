@@ -1,4 +1,3 @@
-using Microsoft.Toolkit.Uwp.Notifications;
 using GaldaBex.Boundaries;
 using GaldaBex.Products;
 using GaldaBex.Utils;

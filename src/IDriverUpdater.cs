@@ -1,0 +1,9 @@
+namespace GaldaBex
+{
+    /// <summary>
+    /// Updates drivers, keyed by cat file name.
+    /// </summary>
+    internal interface IDriverUpdater : IUpdater
+    {
+    }
+}

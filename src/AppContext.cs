@@ -56,7 +56,8 @@ namespace GaldaBex
 
         public string SharedDataFolderPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NhNotifSys");
 
-        public string DataFolderPath => Path.Combine(SharedDataFolderPath, CompanionId);
+        // Created when missing: images are written into it.
+        public string DataFolderPath => Directory.CreateDirectory(Path.Combine(SharedDataFolderPath, CompanionId)).FullName;
 
         // A light taskbar takes the dark art.
         public string IconPath => ExtractImage(IsLightTheme() ? "DarkIcon" : "LightIcon");
@@ -77,12 +78,7 @@ namespace GaldaBex
 
         public List<ProductInfo> ProductInfoList { get; }
 
-        private string ExtractImage(string resourceId)
-        {
-            // Images are written into the data folder, so it is created when missing.
-            Directory.CreateDirectory(DataFolderPath);
-            return ResourceUtils.ExtractImageFromResource(_resources, resourceId, DataFolderPath);
-        }
+        private string ExtractImage(string resourceId) => ResourceUtils.ExtractImageFromResource(_resources, resourceId, DataFolderPath);
 
         private static bool IsLightTheme() => Registry.GetValue(PersonalizeKeyName, "SystemUsesLightTheme", 0) is int light && light == 1;
     }

@@ -198,12 +198,23 @@ struct watcher {
     sig_fn sig;
     char *path;
     void (*cb)(void);
+    uint64_t last; /* taken when watching starts, so a change right after it counts */
+    pthread_t cb_thread;
+    int in_cb;
 };
+
+/* Each callback runs on a thread of its own that then ends: Mono keeps a native thread that has
+   called into managed code attached, and an attached thread that never ends stops it exiting. */
+static void *run_callback(void *arg)
+{
+    ((watcher *)arg)->cb();
+    return NULL;
+}
 
 static void *watch_loop(void *arg)
 {
     watcher *w = arg;
-    uint64_t last = w->sig(w->path);
+    uint64_t last = w->last;
     pthread_mutex_lock(&w->lock);
     while (!w->stop) {
         struct timespec t;
@@ -214,7 +225,12 @@ static void *watch_loop(void *arg)
         if (w->stop) break;
         pthread_mutex_unlock(&w->lock);
         uint64_t now = w->sig(w->path);
-        if (now != last) { last = now; if (w->cb) w->cb(); }
+        if (now != last && w->cb) {
+            last = now;
+            w->in_cb = 1;
+            if (!pthread_create(&w->cb_thread, NULL, run_callback, w)) pthread_join(w->cb_thread, NULL);
+            w->in_cb = 0;
+        }
         pthread_mutex_lock(&w->lock);
     }
     pthread_mutex_unlock(&w->lock);
@@ -224,7 +240,7 @@ static void *watch_loop(void *arg)
 watcher *watcher_start(sig_fn sig, char *path, void (*cb)(void))
 {
     watcher *w = calloc(1, sizeof *w);
-    w->sig = sig; w->path = path; w->cb = cb;
+    w->sig = sig; w->path = path; w->cb = cb; w->last = sig(path);
     pthread_mutex_init(&w->lock, NULL);
     pthread_cond_init(&w->cond, NULL);
     if (pthread_create(&w->thread, NULL, watch_loop, w)) { free(w->path); free(w); return NULL; }
@@ -238,7 +254,7 @@ void watcher_stop(watcher *w)
     w->stop = 1;
     pthread_cond_signal(&w->cond);
     pthread_mutex_unlock(&w->lock);
-    if (pthread_equal(pthread_self(), w->thread)) {
+    if (pthread_equal(pthread_self(), w->thread) || (w->in_cb && pthread_equal(pthread_self(), w->cb_thread))) {
         pthread_detach(w->thread); /* stopped from its own callback: it exits by itself */
         return;                    /* (w is leaked rather than freed under the running loop) */
     }

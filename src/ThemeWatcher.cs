@@ -6,7 +6,7 @@ namespace GaldaBex
     /// <summary>
     /// Wraps a native theme watcher from CyreLin.dll and raises ThemeChanged when it calls back.
     /// </summary>
-    internal sealed class ThemeWatcher : IThemeWatcher
+    internal sealed class ThemeWatcher : IThemeWatcher, IDisposable
     {
         public event Action ThemeChanged;
         private NativeMethods.ThemeChanged _themeChangedHandler = null;

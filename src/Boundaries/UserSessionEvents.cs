@@ -6,7 +6,7 @@ namespace GaldaBex.Boundaries
     /// <summary>
     /// Using SystemEvent class to react to session change events: https://docs.microsoft.com/en-gb/dotnet/framework/winforms/system-events-and-windows-forms
     /// </summary>
-    internal sealed class UserSessionEvents : IUserSessionEvents
+    internal sealed class UserSessionEvents : IUserSessionEvents, IDisposable
     {
         /// <summary>
         /// Keeps the SystemEvents handler attached only once, however many listeners subscribe to

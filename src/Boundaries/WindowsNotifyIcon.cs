@@ -7,7 +7,7 @@ namespace GaldaBex.Boundaries
     /// <summary>
     /// Provides a wrapper for the Systray icon that appears in the Windows status-bar (bottom right)
     /// </summary>
-    internal class WindowsNotifyIcon : IWindowsNotifyIcon
+    internal class WindowsNotifyIcon : IWindowsNotifyIcon, IDisposable
     {
         /// <summary>
         /// Disposed together with the icon.

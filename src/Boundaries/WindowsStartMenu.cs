@@ -1,5 +1,3 @@
-// The Start menu shortcut that toasts need, written through the shell's ShellLink COM object
-// (on this Linux host that object comes from the stand-in stubs/native/libole32.so).
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -7,6 +5,9 @@ using System.Text;
 
 namespace GaldaBex.Boundaries
 {
+    /// <summary>
+    /// Writes the Start menu shortcut that toasts need through the shell's ShellLink COM object.
+    /// </summary>
     internal class WindowsStartMenu : IWindowsStartMenu
     {
         public bool CreateStartMenuShortcut(string appExePath, string arguments, string shortcutName, string iconPath, string appUserModelID, Guid activatorGuid)

@@ -30,17 +30,28 @@ EXPORT wchar16 *Driver_GetVersion(const wchar16 *catFilename)
 
 /* --- PackageInfo --- */
 
-typedef struct { watcher *monitor; } package_info;
+/* A PackageInfo or ThemeWatcher instance: the watcher it started, if any. */
+typedef struct { watcher *w; } watching;
 
-EXPORT void *PackageInfo_Create(void) { return calloc(1, sizeof(package_info)); }
-
-EXPORT void PackageInfo_Destroy(void *inst)
+static void watching_destroy(void *inst)
 {
-    package_info *pi = inst;
-    if (!pi) return;
-    watcher_stop(pi->monitor);
-    free(pi);
+    watching *i = inst;
+    if (!i) return;
+    watcher_stop(i->w);
+    free(i);
 }
+
+static void watching_start(void *inst, sig_fn sig, char *path, callback_fn callback)
+{
+    watching *i = inst;
+    if (!i || !path) { free(path); return; }
+    watcher_stop(i->w);
+    i->w = watcher_start(sig, path, callback);
+}
+
+EXPORT void *PackageInfo_Create(void) { return calloc(1, sizeof(watching)); }
+
+EXPORT void PackageInfo_Destroy(void *inst) { watching_destroy(inst); }
 
 EXPORT wchar16 *PackageInfo_GetPackageVersion(void *inst, const wchar16 *pfn)
 {
@@ -50,10 +61,7 @@ EXPORT wchar16 *PackageInfo_GetPackageVersion(void *inst, const wchar16 *pfn)
 
 EXPORT void PackageInfo_MonitorPackageInstallation(void *inst, callback_fn callback)
 {
-    package_info *pi = inst;
-    if (!pi) return;
-    watcher_stop(pi->monitor);
-    pi->monitor = watcher_start(sig_dir, standin_path("packages", NULL), callback);
+    watching_start(inst, sig_dir, standin_path("packages", NULL), callback);
 }
 
 /* --- AppUpdater / DriverUpdater --- */
@@ -138,28 +146,17 @@ EXPORT int DriverUpdater_Update(void *inst, const wchar16 *driverName) { return 
 
 /* --- ThemeWatcher: HKCU\...\Themes\Personalize as Mono's registry keeps it --- */
 
-typedef struct { watcher *w; } theme_watcher;
+EXPORT void *ThemeWatcher_Create(void) { return calloc(1, sizeof(watching)); }
 
-EXPORT void *ThemeWatcher_Create(void) { return calloc(1, sizeof(theme_watcher)); }
-
-EXPORT void ThemeWatcher_Destroy(void *inst)
-{
-    theme_watcher *t = inst;
-    if (!t) return;
-    watcher_stop(t->w);
-    free(t);
-}
+EXPORT void ThemeWatcher_Destroy(void *inst) { watching_destroy(inst); }
 
 EXPORT void ThemeWatcher_StartThemeWatcher(void *inst, callback_fn callback)
 {
-    theme_watcher *t = inst;
-    if (!t) return;
     const char *home = getenv("HOME");
     char *path;
     if (asprintf(&path, "%s/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/themes/personalize/values.xml",
                  home && *home ? home : "") < 0) return;
-    watcher_stop(t->w);
-    t->w = watcher_start(sig_file, path, callback);
+    watching_start(inst, sig_file, path, callback);
 }
 
 /* --- User_GetAnonymousId --- */

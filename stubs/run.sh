@@ -19,6 +19,8 @@ mkdir -p "$STANDIN_DIR"
 
 # The system copy, System32\NhNotifSys.exe on Windows, is /NhNotifSys.exe here (no System folder).
 ln -sf "$OUT/NhNotifSys.exe" /NhNotifSys.exe || echo "run.sh: cannot link /NhNotifSys.exe" >&2
+# Mono gives \NhNotifSys.exe's Assembly.Location as the working folder joined with it: from OUT it exists.
+cd "$OUT"
 
 if [ -z "$DISPLAY" ]; then
     exec xvfb-run -a mono "$OUT/NhNotifSys.exe" "$@"

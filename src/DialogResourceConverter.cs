@@ -119,10 +119,9 @@ namespace GaldaBex
                     // leaves trailing bytes.
                     using(var saveStream = new FileStream(filePath,FileMode.OpenOrCreate,FileAccess.Write,FileShare.ReadWrite))
                     {
-                        // Recorded before the save, so a failed save is still treated as saved on
-                        // later calls.
-                        _savedIconList.Add(resourceId);
                         ico.Save(saveStream);
+                        // Recorded after the save, so a failed save is tried again on later calls.
+                        _savedIconList.Add(resourceId);
                     }
                 }
                 catch (IOException)

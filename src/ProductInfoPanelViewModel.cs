@@ -124,7 +124,7 @@ namespace GaldaBex
         public String WarningIcon { get; private set; } = null;
         public String UpdatedIcon { get; private set; } = null;
         public bool IsLatestAppInstalled => IsAppInstalled && ((_appLatestVersion >= new Version()) && (_appLatestVersion <= _appVersion));
-        public bool DisplayOpenAppButton => !IsLatestAppVersionRetrieved && IsAppInstalled;
+        public bool DisplayOpenAppButton => IsAppInstalled && !DisplayUpdateInstallButton;
         /// <summary>
         /// Before the latest version is known, the update/install button shows only when the app is
         /// missing; afterwards it shows whenever the installed app is behind.
@@ -299,6 +299,10 @@ namespace GaldaBex
 
         public void Dispose()
         {
+            if (_packageInfo != null)
+                _packageInfo.PackageInstallChanged -= appUpdater_PackageInstallChanged;
+            if (_updateWorkerMonitor != null)
+                _updateWorkerMonitor.PropertyChanged -= ProductInfoPanelViewModel_PropertyChanged;
         }
 
         private void appUpdater_PackageInstallChanged()
@@ -320,6 +324,7 @@ namespace GaldaBex
                 NotifyPropertyChanged("AppUpdateButtonStyle");
                 NotifyPropertyChanged("IsLatestAppInstalled");
                 NotifyPropertyChanged("DisplayUpdateInstallButton");
+                NotifyPropertyChanged("DisplayOpenAppButton");
                 NotifyPropertyChanged("AppCurrentIcon");
                 NotifyPropertyChanged("AppCurrentVersionText");
             }
@@ -576,6 +581,8 @@ namespace GaldaBex
                 else if (e.Error != null)
                 {
                     _driverUpdateStatus = UpdateStatus.NoActivity;
+                    IsUpdatingDriver = false;
+                    IsInstallingDriver = false;
                 }
                 else
                 {

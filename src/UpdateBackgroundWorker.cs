@@ -58,11 +58,13 @@ namespace GaldaBex
                 // return reports the run as cancelled.
                 e.Cancel = true;
                 // With an InstallConfirm subscriber, the download and BeforeInstall are skipped
-                // and the file is installed directly; the handler's Cancel flag is not consulted.
+                // and the file is installed directly, unless the handler sets Cancel.
                 if (InstallConfirm != null)
                 {
                     var args = new CancelEventArgs();
                     InstallConfirm.Invoke(sender, args);
+                    if (args.Cancel)
+                        return;
                     if (!updater.Update(_updateFilename))
                         return;
                     e.Cancel = false;
@@ -74,9 +76,7 @@ namespace GaldaBex
                 if(!updater.Download(_updateFilename))
                 {
                     var args = new CancelEventArgs();
-                    // Throws NullReferenceException when nobody subscribes to DownloadFailure,
-                    // unlike the other events, which are null-checked.
-                    DownloadFailure.Invoke(sender, args);
+                    DownloadFailure?.Invoke(sender, args);
                     return;
                 }
 

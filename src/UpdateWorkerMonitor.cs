@@ -34,14 +34,15 @@ namespace GaldaBex
         }
 
         /// <summary>
-        /// Clears AllowUpdate and disposes any previous worker, so only the newest worker keeps
-        /// running.
+        /// Clears AllowUpdate and cancels and disposes any previous worker, which stops after its
+        /// current step, so only the newest worker goes on.
         /// </summary>
         public UpdateBackgroundWorker CreateUpdateWorker(IAppContext appCtx, string updateFilename, bool isUpdateApp)
         {
             AllowUpdate = false;
             if (_worker != null)
             {
+                _worker.CancelUpdate();
                 _worker.Dispose();
                 _worker = null;
             }

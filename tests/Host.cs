@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using GaldaBex.Boundaries;
 using Microsoft.MinIoC;
 using Microsoft.Win32;
@@ -144,6 +145,19 @@ namespace GaldaBex.Tests
         public void Start(TimeSpan dueTime, TimeSpan period) => DueTime = dueTime;
         public void Stop() => DueTime = null;
         public void Fire() => Tick?.Invoke();
+    }
+
+    /// <summary>
+    /// Runs what a worker posts back one at a time and in order, as the dialog's UI thread does.
+    /// </summary>
+    internal sealed class UiThreadContext : SynchronizationContext
+    {
+        private Task _last = Task.FromResult(0);
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            lock (this) _last = _last.ContinueWith(_ => d(state), TaskScheduler.Default);
+        }
     }
 
     internal sealed class FakeSession : IUserSessionEvents

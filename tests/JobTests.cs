@@ -216,6 +216,7 @@ namespace GaldaBex.Tests
                 machine.JoinCompanion("obnenex");
                 var activator = Machine.Resolve<ToastNotificationActivator>();
 
+                activator.OnActivated("eula_update|Dismiss", null, "MisaLin.NhNotifSys.obnenex");
                 activator.OnActivated("eula_update|Dismiss|https://example.org/eula|obnenex|eula_update", null, "MisaLin.NhNotifSys.obnenex");
                 Assert.Empty(machine.Processes.Started);
 
@@ -240,14 +241,27 @@ namespace GaldaBex.Tests
                 var appCtx = machine.JoinCompanion("obnenex");
                 var monitor = Machine.Resolve<UpdateWorkerMonitor>();
                 var panel = new ProductInfoPanelViewModel(appCtx, monitor, Machine.Resolve<IPackageInfo>(), Machine.Resolve<IDriverInfo>(), 0);
+                SynchronizationContext.SetSynchronizationContext(new UiThreadContext());
 
                 Assert.Equal("Obnenex " + Resources.Resources.Version + " 3.1.0", panel.AppVersionText);
                 Assert.Equal(Resources.Resources.SWCVersion + " 4.0.0", panel.DriverVersionText);
 
+                File.Delete(Path.Combine(machine.StandIn, "updates", Machine.ObnenexDriver));
+                panel.DoDriverUpdateCommand.Execute(null);
+                Machine.WaitFor(() => monitor.AllowUpdate);
+                Assert.False(panel.IsUpdatingDriver || panel.IsInstallingDriver);
+
+                machine.Write("updates/" + Machine.ObnenexDriver, "4.1.0.0");
                 panel.DoDriverUpdateCommand.Execute(null);
 
                 Machine.WaitFor(() => File.Exists(Path.Combine(appCtx.DataFolderPath, "downloads", Machine.ObnenexDriver)));
                 Machine.WaitFor(() => monitor.AllowUpdate);
+
+                var declined = monitor.CreateUpdateWorker(appCtx, Machine.ObnenexDriver, isUpdateApp: false);
+                declined.InstallConfirm += (sender, e) => e.Cancel = true;
+                declined.StartUpdate();
+                Machine.WaitFor(() => !declined.IsBusy);
+                Assert.Equal("4.0.0.0", File.ReadAllText(Path.Combine(machine.StandIn, "drivers", Machine.ObnenexDriver)).Trim());
             }
         }
 

@@ -46,9 +46,8 @@ namespace GaldaBex.Boundaries
                 // File.Create fails when the folder is missing, so the directory is created first.
                 Directory.CreateDirectory(Path.GetDirectoryName(localPath));
 
-                // The file is created and truncated before the request is sent, so a failed or
-                // non-success download still leaves an empty or partial file behind.
-                using (FileStream fileStream = File.Create(localPath))
+                // The file is created only after a successful response, so a failed or
+                // non-success download leaves an existing file as it was.
                 using (HttpResponseMessage response = await _httpClient.GetAsync(url))
                 {
                     if (!response.IsSuccessStatusCode)
@@ -56,7 +55,10 @@ namespace GaldaBex.Boundaries
                         return false;
                     }
 
-                    await response.Content.WriteToStreamAsync(fileStream.AsOutputStream());
+                    using (FileStream fileStream = File.Create(localPath))
+                    {
+                        await response.Content.WriteToStreamAsync(fileStream.AsOutputStream());
+                    }
                     return true;
                 }
             }

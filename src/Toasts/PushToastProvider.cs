@@ -58,17 +58,24 @@ namespace GaldaBex.Toasts
         }
 
         /// <summary>
-        /// Async void: an exception from the download is not returned to the timer.
+        /// Async void: an exception from the download is not returned to the timer, so it ends the
+        /// tick here and the next tick tries again.
         /// </summary>
         private async void OnSchedulerTimer()
         {
-            var __pushToastData = await _downloader.GetToastDataAsync().ConfigureAwait(false);
-            foreach (var pushToast in FilterToastsByVendor(__pushToastData))
+            try
             {
-                if (IsTimely(pushToast))
+                var __pushToastData = await _downloader.GetToastDataAsync().ConfigureAwait(false);
+                foreach (var pushToast in FilterToastsByVendor(__pushToastData))
                 {
-                    ShowPushToast(pushToast);
+                    if (IsTimely(pushToast))
+                    {
+                        ShowPushToast(pushToast);
+                    }
                 }
+            }
+            catch (Exception)
+            {
             }
         }
 

@@ -109,9 +109,10 @@ namespace GaldaBex.Toasts
 
         public override void OnActivated(string invokedArgs, DesktopNotifications.NotificationUserInput userInput, string appUserModelId)
         {
-           // Parse returns null for blank or short arguments, and the next line does not check for
-           // null.
+           // Parse returns null for blank or short arguments, which are ignored.
            var args = ToastActionArgs.Parse(invokedArgs);
+            if (args == null)
+                return;
 
             // Dismissal is only tracked, and any URL is not opened.
             if (args.ActionID.Equals(ToastWellKnownAction.Dismiss.ToString(), StringComparison.OrdinalIgnoreCase))

@@ -76,7 +76,12 @@ namespace GaldaBex.Utils
 
         public static CultureInfo GetCultureInfoFromJson(JsonObject jo, string name)
         {
-            string s = GetStringFromJson(jo, name) ?? "";
+            string s = GetStringFromJson(jo, name);
+            if (s == null)
+            {
+                return null;
+            }
+
             CultureInfo c;
 
             try

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -92,6 +94,18 @@ namespace GaldaBex.Tests
         {
             var lnk = Path.Combine(StartMenu, name + ".lnk");
             return File.Exists(lnk) ? File.ReadAllLines(lnk) : null;
+        }
+
+        /// <summary>
+        /// An address on a port of this machine that nothing listens on when it is returned.
+        /// </summary>
+        public static string FreeLocalUrl(string path)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/{path}";
+            probe.Stop();
+            return url;
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 10)

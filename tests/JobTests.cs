@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using GaldaBex.Boundaries;
@@ -275,10 +274,7 @@ namespace GaldaBex.Tests
 
             public JsonServer(string body)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/notifications/";
-                probe.Stop();
+                Url = Machine.FreeLocalUrl("notifications/");
                 _listener.Prefixes.Add(Url);
                 _listener.Start();
                 new Thread(() =>

@@ -41,7 +41,7 @@ namespace GaldaBex
         {
             foreach (var appCtx in _appContextProvider.GetAllAppContexts())
             {
-                if (!_installManager.IsUninstalled(appCtx) && _installManager.IsInstallConditionPasssed(appCtx))
+                if (!_installManager.IsUninstalled(appCtx) && _installManager.IsInstallConditionPassed(appCtx))
                 {
                     InstallCompanion(appCtx);
                 }

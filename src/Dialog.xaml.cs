@@ -99,7 +99,7 @@ namespace GaldaBex
             e.Handled = true;
         }
 
-        private void Widow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             DialogViewModel viewModel = this.DataContext as DialogViewModel;
             // While AllowUpdate is false, closing asks first; "No" keeps the window open, "Yes"

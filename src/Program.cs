@@ -109,10 +109,10 @@ namespace GaldaBex
             return regex.IsMatch(langTag.ToLowerInvariant());
         }
 
-        private static bool IsTraditionalChinese(string lanTag)
+        private static bool IsTraditionalChinese(string langTag)
         {
             var regex = new Regex("^(zh-tw|zh-hant)");
-            return regex.IsMatch(lanTag.ToLowerInvariant());
+            return regex.IsMatch(langTag.ToLowerInvariant());
         }
 
         private static bool HandleBootstrapperArgs(string[] args)

@@ -21,11 +21,11 @@ namespace GaldaBex
         private bool _isUpdateApp;
 
 
-        public UpdateBackgroundWorker(IAppContext appCtx,string updateFilename,bool isUpdateAp)
+        public UpdateBackgroundWorker(IAppContext appCtx,string updateFilename,bool isUpdateApp)
         {
             _appContext = appCtx;
             _updateFilename = updateFilename;
-            _isUpdateApp = isUpdateAp;
+            _isUpdateApp = isUpdateApp;
             this.WorkerReportsProgress = true;
             this.WorkerSupportsCancellation = true;
             this.DoWork += UpdateBackgroundWorker_DoWork;

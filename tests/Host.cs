@@ -209,7 +209,7 @@ namespace GaldaBex.Tests
         public void RememberUninstall(IAppContext appCtx) => _real.RememberUninstall(appCtx);
         public void ForgetUninstall(IAppContext appCtx) => _real.ForgetUninstall(appCtx);
         public bool IsUninstalled(IAppContext appCtx) => _real.IsUninstalled(appCtx);
-        public bool IsInstallConditionPasssed(IAppContext appCtx) => _real.IsInstallConditionPasssed(appCtx);
+        public bool IsInstallConditionPassed(IAppContext appCtx) => _real.IsInstallConditionPassed(appCtx);
         public void SetAppInstallStatus(IAppContext appCtx, string packageName, bool installed) => _real.SetAppInstallStatus(appCtx, packageName, installed);
         public bool IsAppInstalled(IAppContext appCtx, string packageName) => _real.IsAppInstalled(appCtx, packageName);
         public void CallWaitAndInstallCompanion(IAppContext appCtx) => WaitInstallStarted.Add(appCtx.CompanionId);

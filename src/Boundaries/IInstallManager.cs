@@ -11,7 +11,7 @@ namespace GaldaBex.Boundaries
 
         bool IsUninstalled(IAppContext appCtx);
 
-        bool IsInstallConditionPasssed( IAppContext appCtx);
+        bool IsInstallConditionPassed(IAppContext appCtx);
 
         void SetAppInstallStatus(IAppContext appCtx, string packageName, bool installed);
 

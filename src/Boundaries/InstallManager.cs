@@ -39,7 +39,7 @@ namespace GaldaBex.Boundaries
             return (val is int) && ((int)val == 1);
         }
 
-        public bool IsInstallConditionPasssed(IAppContext appCtx)
+        public bool IsInstallConditionPassed(IAppContext appCtx)
         {
             using (var pkgInfo = new PackageInfo())
             {

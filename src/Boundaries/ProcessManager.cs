@@ -63,7 +63,7 @@ namespace GaldaBex.Boundaries
 
                     if (handle != IntPtr.Zero)
                     {
-                        BrintWindowToForeground(handle);
+                        BringWindowToForeground(handle);
                     }
 
                     process.Dispose();
@@ -98,7 +98,7 @@ namespace GaldaBex.Boundaries
             }
         }
 
-        private void BrintWindowToForeground(IntPtr handle)
+        private void BringWindowToForeground(IntPtr handle)
         {
             // A minimised window is restored first, otherwise bringing it forward would not show
             // it.

@@ -28,9 +28,9 @@ namespace GaldaBex.Toasts
         private readonly IToastHistory _toastHistory;
 
         public ToastScheduler(IProcessManager procManager, ITimer timer, IFilesystem filesystem,
-            IUserSessionEvents userSessionEvents, IToastNotificationCreator notifCrator, IToastHistory toastHistory)
+            IUserSessionEvents userSessionEvents, IToastNotificationCreator notifCreator, IToastHistory toastHistory)
         {
-            _notifCreator = notifCrator;
+            _notifCreator = notifCreator;
             _procManager = procManager;
             _timer = timer;
             _filesystem = filesystem;

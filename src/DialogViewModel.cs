@@ -148,7 +148,7 @@ namespace GaldaBex
         {
             if (IsUninstallConfirmationDisplayed)
             {
-                _timer.Tick += OnUnInstallClicked;
+                _timer.Tick += HideUninstallConfirmation;
                 _timer.Start(new TimeSpan(0, 0, 5), Timeout.InfiniteTimeSpan);
             } 
             else
@@ -161,10 +161,10 @@ namespace GaldaBex
         /// <summary>
         /// Unsubscribes and stops, so each armed timer hides the confirmation once.
         /// </summary>
-        private void OnUnInstallClicked()
+        private void HideUninstallConfirmation()
         {
             IsUninstallConfirmationDisplayed = false;
-            _timer.Tick -= OnUnInstallClicked;
+            _timer.Tick -= HideUninstallConfirmation;
             _timer.Stop();
         }
 

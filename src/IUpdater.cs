@@ -15,10 +15,10 @@ namespace GaldaBex
     /// </summary>
     internal interface IUpdater : IDisposable
     {
-        string GetUpdateVersion(string Id);
+        string GetUpdateVersion(string id);
 
-        bool Download(string Id);
+        bool Download(string id);
 
-        bool Update(string Id);
+        bool Update(string id);
     }
 }

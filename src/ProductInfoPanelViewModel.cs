@@ -81,12 +81,12 @@ namespace GaldaBex
         {
             get
             {
-                String _textInformation = IsAppInstalled
+                String textInformation = IsAppInstalled
                     ? DisplayUpdateInstallButton
                             ? ResourceUtils.GetResourceString("Update")
                             : ResourceUtils.GetResourceString("OpenApp")
                     : ResourceUtils.GetResourceString("Install");
-                return $"{AppVersionText},.\n {_textInformation}";
+                return $"{AppVersionText},.\n {textInformation}";
             }
         }
         public String DriverVersionText
@@ -102,21 +102,21 @@ namespace GaldaBex
         {
             get
             {
-                string _voiceCommand;
+                string voiceCommand;
                 if (IsInstallingDriver && !IsDriverReadyToInstall)
                 {
-                    _voiceCommand = $"{ResourceUtils.GetResourceString("Downloading")} ,.\n{ResourceUtils.GetResourceString("Cancel")}";
+                    voiceCommand = $"{ResourceUtils.GetResourceString("Downloading")} ,.\n{ResourceUtils.GetResourceString("Cancel")}";
                 }
                 else if (IsDriverReadyToInstall)
                 {
-                    _voiceCommand = $"{ResourceUtils.GetResourceString("ReadyToInstall")} {_driverLatestVersion?.ToString(3)} ,.\n{ResourceUtils.GetResourceString("Install")}";
+                    voiceCommand = $"{ResourceUtils.GetResourceString("ReadyToInstall")} {_driverLatestVersion?.ToString(3)} ,.\n{ResourceUtils.GetResourceString("Install")}";
                 }
                 else
                 {
-                    _voiceCommand = $"{ResourceUtils.GetResourceString("SWCVersion")} {_driverVersion?.ToString(3)} ,.\n{ResourceUtils.GetResourceString("Update")}";
+                    voiceCommand = $"{ResourceUtils.GetResourceString("SWCVersion")} {_driverVersion?.ToString(3)} ,.\n{ResourceUtils.GetResourceString("Update")}";
                 }
 
-                return _voiceCommand;
+                return voiceCommand;
             }
         }
 
@@ -271,17 +271,17 @@ namespace GaldaBex
             _packageInfo = packageInfo;
             // Subscribing before InitializeProductVersion means an install change during start-up
             // still updates the version.
-            _packageInfo.PackageInstallChanged += new PackageInstallChangedHandler(appUpdater_PackageInstallChanged);
+            _packageInfo.PackageInstallChanged += new PackageInstallChangedHandler(PackageInfo_PackageInstallChanged);
             _packageInfo.MonitorPackageInstallation();
 
             _drvInfo = drvInfo;
             InitializeProductVersion();
 
-            ResourceManager _resourceManager = new ResourceManager("GaldaBex.Resources.Images.Images", Assembly.GetExecutingAssembly());
+            ResourceManager resourceManager = new ResourceManager("GaldaBex.Resources.Images.Images", Assembly.GetExecutingAssembly());
 
-            WarningIcon = ResourceUtils.ExtractImageFromResource(_resourceManager, "WarningIcon", appCtx.DataFolderPath);
-            LoadingIcon = ResourceUtils.ExtractImageFromResource(_resourceManager, "LoadingIcon", appCtx.DataFolderPath);
-            UpdatedIcon = ResourceUtils.ExtractImageFromResource(_resourceManager, "UpdatedIcon", appCtx.DataFolderPath);
+            WarningIcon = ResourceUtils.ExtractImageFromResource(resourceManager, "WarningIcon", appCtx.DataFolderPath);
+            LoadingIcon = ResourceUtils.ExtractImageFromResource(resourceManager, "LoadingIcon", appCtx.DataFolderPath);
+            UpdatedIcon = ResourceUtils.ExtractImageFromResource(resourceManager, "UpdatedIcon", appCtx.DataFolderPath);
 
             _updateWorkerMonitor = updateWorkerMonitor;
             // The driver update command is disabled while any worker is running, because
@@ -300,19 +300,19 @@ namespace GaldaBex
         public void Dispose()
         {
             if (_packageInfo != null)
-                _packageInfo.PackageInstallChanged -= appUpdater_PackageInstallChanged;
+                _packageInfo.PackageInstallChanged -= PackageInfo_PackageInstallChanged;
             if (_updateWorkerMonitor != null)
                 _updateWorkerMonitor.PropertyChanged -= ProductInfoPanelViewModel_PropertyChanged;
         }
 
-        private void appUpdater_PackageInstallChanged()
+        private void PackageInfo_PackageInstallChanged()
         {
-            Version _version = _packageInfo.GetPackageVersion(_productInfo.App.PackageName);
+            Version version = _packageInfo.GetPackageVersion(_productInfo.App.PackageName);
             // Version's != operator compares values, so repeated install events for the same
             // version change nothing.
-            if (_appVersion != _version)
+            if (_appVersion != version)
             {
-                _appVersion = _version;
+                _appVersion = version;
                 NotifyPropertyChanged("IsAppUpdateAvailable");
                 NotifyPropertyChanged("AppVersionText");
                 NotifyPropertyChanged("AccessibleAppVersionText");
@@ -389,11 +389,11 @@ namespace GaldaBex
             // Captured here, on the constructing thread, because Dispatcher.CurrentDispatcher
             // inside the worker thread would give a different dispatcher.
             var uiDispatcher = Dispatcher.CurrentDispatcher;
-            Thread _checkAppThread = new Thread(new ThreadStart(delegate
+            Thread checkAppThread = new Thread(new ThreadStart(delegate
             {
-                using (var _appUpdater = new AppUpdater(_appContext))
+                using (var appUpdater = new AppUpdater(_appContext))
                 {
-                    string _updateVersion = _appUpdater.GetUpdateVersion(appId);
+                    string _updateVersion = appUpdater.GetUpdateVersion(appId);
                     _appLatestVersion = VersionEx.ConvertStringToVersion(_updateVersion);
                     // These notifications are raised from the worker thread; only the
                     // update-available flag and the command refresh below go through the
@@ -421,7 +421,7 @@ namespace GaldaBex
                 IsBackground = true
             };
 
-            _checkAppThread.Start();
+            checkAppThread.Start();
         }
 
         /// <summary>
@@ -430,11 +430,11 @@ namespace GaldaBex
         private void CheckForDriverUpdate(string catFilename)
         {
             var uiDispatcher = Dispatcher.CurrentDispatcher;
-            Thread _checkDriverThread = new Thread(new ThreadStart(delegate
+            Thread checkDriverThread = new Thread(new ThreadStart(delegate
             {
-                using (var _driverUpdater = new DriverUpdater(_appContext))
+                using (var driverUpdater = new DriverUpdater(_appContext))
                 {
-                    string _updateVersion = _driverUpdater.GetUpdateVersion(catFilename);
+                    string _updateVersion = driverUpdater.GetUpdateVersion(catFilename);
                     _driverLatestVersion = VersionEx.ConvertStringToVersion(_updateVersion);
                     NotifyPropertyChanged("IsLatestDriverInstalled");
                     IsLatestDriverVersionRetrieved = true;
@@ -453,15 +453,15 @@ namespace GaldaBex
             {
                 IsBackground = true
             };
-            _checkDriverThread.Start();
+            checkDriverThread.Start();
         }
 
         private async void DoAppUpdate()
         {
-            UpdateBackgroundWorker _worker = _updateWorkerMonitor.CreateUpdateWorker(_appContext, _productInfo.ProductId, isUpdateApp: true);
+            UpdateBackgroundWorker worker = _updateWorkerMonitor.CreateUpdateWorker(_appContext, _productInfo.ProductId, isUpdateApp: true);
 
             // Set out-going event handler
-            _worker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(
+            worker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(
                 (Object sender, ProgressChangedEventArgs e) =>
                 {
                     // The worker reports stage, not percent: 0 download, 1 install, 2 completed.
@@ -482,14 +482,14 @@ namespace GaldaBex
 
                     NotifyPropertyChanged("AppUpdateButtonStyle");
                 });
-            _worker.DownloadFailure += new System.ComponentModel.CancelEventHandler(
-                (Object Sender, CancelEventArgs e) =>
+            worker.DownloadFailure += new System.ComponentModel.CancelEventHandler(
+                (Object sender, CancelEventArgs e) =>
                 {
                     // Redirect to Windows store
                     Process.Start("ms-windows-store:");
                 });
-            _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
-                (Object Sender, RunWorkerCompletedEventArgs e) =>
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
+                (Object sender, RunWorkerCompletedEventArgs e) =>
                 {
                     // IsUpdatingApp stays true until the package install event reports the new
                     // version and clears it.
@@ -509,7 +509,7 @@ namespace GaldaBex
                     // AllowUpdate handler.
                     _updateWorkerMonitor.DisposeUpdateWorker();
                 });
-            _worker.StartUpdate();
+            worker.StartUpdate();
         }
 
         private void OpenApp()
@@ -520,11 +520,11 @@ namespace GaldaBex
         private void DoDriverUpdate()
         {
             var uiDispatcher = Dispatcher.CurrentDispatcher;
-            UpdateBackgroundWorker _driverWorker = _updateWorkerMonitor.CreateUpdateWorker(_appContext, _driverCatFilename, isUpdateApp: false);
+            UpdateBackgroundWorker driverWorker = _updateWorkerMonitor.CreateUpdateWorker(_appContext, _driverCatFilename, isUpdateApp: false);
             
             // The worker is stopped before installing: e.Cancel is set so the driver waits for the
             // user to run DoDriverInstallCommand.
-            _driverWorker.BeforeInstall += new CancelEventHandler((object sender, CancelEventArgs e) =>
+            driverWorker.BeforeInstall += new CancelEventHandler((object sender, CancelEventArgs e) =>
             {
                 uiDispatcher.Invoke(() =>
                 {
@@ -539,7 +539,7 @@ namespace GaldaBex
                     e.Cancel = true;
                 });
             });
-            _driverWorker.ProgressChanged += new ProgressChangedEventHandler((object sender, ProgressChangedEventArgs e) =>
+            driverWorker.ProgressChanged += new ProgressChangedEventHandler((object sender, ProgressChangedEventArgs e) =>
             {
                 // Stage 0 is the start of the download; it flags both updating and installing so
                 // the panel switches to progress state.
@@ -561,7 +561,7 @@ namespace GaldaBex
                 NotifyPropertyChanged("DriverUpdateButtonStyle");
                 NotifyPropertyChanged("AccessibleDriverVersionText");
             });
-            _driverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object Sender, RunWorkerCompletedEventArgs e) =>
+            driverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object sender, RunWorkerCompletedEventArgs e) =>
             {
                 // A cancel after BeforeInstall means the download finished and the install is
                 // pending, not that the user cancelled.
@@ -595,7 +595,7 @@ namespace GaldaBex
                 NotifyPropertyChanged("AccessibleDriverVersionText");
                 _updateWorkerMonitor.DisposeUpdateWorker();
             });
-            _driverWorker.StartUpdate();
+            driverWorker.StartUpdate();
         }
 
         /// <summary>
@@ -605,8 +605,8 @@ namespace GaldaBex
         private void DoDriverInstall()
         {
             var uiDispatcher = Dispatcher.CurrentDispatcher;
-            UpdateBackgroundWorker _driverWorker = _updateWorkerMonitor.CreateUpdateWorker(_appContext, _driverCatFilename, isUpdateApp: false);
-            _driverWorker.InstallConfirm += new CancelEventHandler((object sender, CancelEventArgs e) =>
+            UpdateBackgroundWorker driverWorker = _updateWorkerMonitor.CreateUpdateWorker(_appContext, _driverCatFilename, isUpdateApp: false);
+            driverWorker.InstallConfirm += new CancelEventHandler((object sender, CancelEventArgs e) =>
             {
                 uiDispatcher.Invoke(() =>
                 {
@@ -614,7 +614,7 @@ namespace GaldaBex
                     IsDriverReadyToInstall = false;
                 });
             });
-            _driverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object Sender, RunWorkerCompletedEventArgs e) =>
+            driverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object sender, RunWorkerCompletedEventArgs e) =>
             {
                 _driverUpdateStatus = UpdateStatus.NoActivity;
                 if (!e.Cancelled && e.Error == null) HandleDriverUpdateCompleted(_driverCatFilename);
@@ -624,7 +624,7 @@ namespace GaldaBex
                 // restored.
                 _updateWorkerMonitor.DriverInstallCompleted();
             });
-            _driverWorker.StartUpdate();
+            driverWorker.StartUpdate();
         }
 
         private void CancelDriverUpdate()

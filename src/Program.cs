@@ -282,7 +282,7 @@ namespace GaldaBex
         private readonly IAppContext _appContext;
         private readonly OnSystrayExit _onExit;
         private readonly ToastNotificationActivator _toastActivator;
-        private readonly PushToastProvider _pushToastScheduler;
+        private readonly PushToastProvider _pushToastProvider;
         private readonly IToastScheduler _toastScheduler;
         private readonly UpdaterToast _updaterToast;
         private readonly EULAToast _eulaToast;
@@ -308,7 +308,7 @@ namespace GaldaBex
         public Systray(IAppContext appContext, AppSettings appSettings,
             IAnalytics analytics, IProcessManager procManager, IWindowsNotifyIcon notifyIcon,
             EULAToast eulaToast, IInterProcEvents ipcEvents, ToastNotificationActivator toastActivator,
-            PushToastProvider pushToastScheduler, IToastScheduler toastScheduler, UpdaterToast updaterToast,
+            PushToastProvider pushToastProvider, IToastScheduler toastScheduler, UpdaterToast updaterToast,
             OnSystrayExit onExit, IThemeWatcher themeWatcher, IWindowsStartMenu winStartMenu)
         {
             _appContext = appContext;
@@ -317,7 +317,7 @@ namespace GaldaBex
             _procManager = procManager;
             _notifyIcon = notifyIcon;
             _toastActivator = toastActivator;
-            _pushToastScheduler = pushToastScheduler;
+            _pushToastProvider = pushToastProvider;
             _toastScheduler = toastScheduler;
             _updaterToast = updaterToast;
             _eulaToast = eulaToast;
@@ -361,7 +361,7 @@ namespace GaldaBex
 
             _toastActivator.Register();
             _eulaToast.Show();
-            _pushToastScheduler.Start();
+            _pushToastProvider.Start();
             _toastScheduler.Start();
             if (_appContext.SupportUI)
             {
@@ -425,7 +425,7 @@ namespace GaldaBex
 
         public void Dispose()
         {
-            _pushToastScheduler.Stop();
+            _pushToastProvider.Stop();
             _toastScheduler.Stop();
             _updaterToast.Stop();
             _mutex?.ReleaseMutex();

@@ -222,9 +222,9 @@ namespace GaldaBex.Tests
         public event EventHandler ShowSystrayIcon { add { } remove { } }
         public event EventHandler ExitApp { add { } remove { } }
         public event EventHandler ReloadSettings { add { } remove { } }
-        public void SetExitAppEvent(string compId) => ExitAsked.Add(compId);
-        public void SetUpdateSettingsEvent(string compId) { }
-        public void SetShowSystrayEvent(string compId) { }
-        public void StartEventMonitorThread(string compId) { }
+        public void SetExitAppEvent(string companionId) => ExitAsked.Add(companionId);
+        public void SetUpdateSettingsEvent(string companionId) { }
+        public void SetShowSystrayEvent(string companionId) { }
+        public void StartEventMonitorThread(string companionId) { }
     }
 }

@@ -20,11 +20,11 @@ namespace GaldaBex.Boundaries
         public event EventHandler ExitApp;
         public event EventHandler ReloadSettings;
 
-        private static string GetExitAppEventName(string compId) => ExitAppEventNamePrefix + compId;
-        private static string GetUpdateSettingsEventName(string compId) => UpdateSettingsEventNamePrefix + compId;
-        private static string GetShowSystrayEventName(string compId) => ShowSystrayEventNamePrefix + compId;
+        private static string GetExitAppEventName(string companionId) => ExitAppEventNamePrefix + companionId;
+        private static string GetUpdateSettingsEventName(string companionId) => UpdateSettingsEventNamePrefix + companionId;
+        private static string GetShowSystrayEventName(string companionId) => ShowSystrayEventNamePrefix + companionId;
 
-        public void StartEventMonitorThread(string compId)
+        public void StartEventMonitorThread(string companionId)
         {
             // Must be called on the UI thread; its dispatcher is captured so the handlers run
             // there.
@@ -33,18 +33,18 @@ namespace GaldaBex.Boundaries
             _monitorThread = new Thread(() =>
             {
                 // The array order sets the WaitAny indexes below: 0 exit, 1 reload, 2 show icon.
-                var threads = new[] { CreateMonitorEvent(GetExitAppEventName(compId)), CreateMonitorEvent(GetUpdateSettingsEventName(compId)), CreateMonitorEvent(GetShowSystrayEventName(compId)) };
+                var events = new[] { CreateMonitorEvent(GetExitAppEventName(companionId)), CreateMonitorEvent(GetUpdateSettingsEventName(companionId)), CreateMonitorEvent(GetShowSystrayEventName(companionId)) };
 
-                bool quit = true;
+                bool running = true;
                 // The loop ends only after the exit signal.
-                while (quit)
+                while (running)
                 {
                     // When several events are set at once, WaitAny returns the lowest index, so
                     // exit takes priority.
-                    switch (WaitHandle.WaitAny(threads))
+                    switch (WaitHandle.WaitAny(events))
                     {
                         case 0:
-                            quit = false;
+                            running = false;
                             // Invoke blocks this thread until the handler finishes on the UI
                             // thread.
                             uiDispatcher.Invoke(DispatcherPriority.Normal, new Action(NotifyExitApp));
@@ -58,7 +58,7 @@ namespace GaldaBex.Boundaries
                     }
                 }
 
-                foreach (var t in threads) { t.Dispose(); }
+                foreach (var t in events) { t.Dispose(); }
             });
 
             // A background thread, so it does not keep the process alive on its own.
@@ -66,11 +66,11 @@ namespace GaldaBex.Boundaries
             _monitorThread.Start();
         }
 
-        public void SetExitAppEvent(string compId) => SetMonitorEvent(GetExitAppEventName(compId));
+        public void SetExitAppEvent(string companionId) => SetMonitorEvent(GetExitAppEventName(companionId));
 
-        public void SetUpdateSettingsEvent(string compId) => SetMonitorEvent(GetUpdateSettingsEventName(compId));
+        public void SetUpdateSettingsEvent(string companionId) => SetMonitorEvent(GetUpdateSettingsEventName(companionId));
 
-        public void SetShowSystrayEvent(string compId) => SetMonitorEvent(GetShowSystrayEventName(compId));
+        public void SetShowSystrayEvent(string companionId) => SetMonitorEvent(GetShowSystrayEventName(companionId));
 
         private static void SetMonitorEvent(string eventName)
         {

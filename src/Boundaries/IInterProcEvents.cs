@@ -3,7 +3,7 @@ using System;
 namespace GaldaBex.Boundaries
 {
     /// <summary>
-    /// Cross-process signals keyed by a component id, so separate instances can be told to exit,
+    /// Cross-process signals keyed by a companion id, so separate instances can be told to exit,
     /// reload or show the tray icon.
     /// </summary>
     public interface IInterProcEvents
@@ -14,15 +14,15 @@ namespace GaldaBex.Boundaries
 
         event EventHandler ReloadSettings;
 
-        void SetExitAppEvent(string compId);
+        void SetExitAppEvent(string companionId);
 
-        void SetUpdateSettingsEvent(string compId);
+        void SetUpdateSettingsEvent(string companionId);
 
-        void SetShowSystrayEvent(string compId);
+        void SetShowSystrayEvent(string companionId);
 
         /// <summary>
         /// The events above are raised only after this monitor thread is started.
         /// </summary>
-        void StartEventMonitorThread(string compId);
+        void StartEventMonitorThread(string companionId);
     }
 }

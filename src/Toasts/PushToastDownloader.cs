@@ -16,11 +16,11 @@ namespace GaldaBex.Toasts
     /// </summary>
     class PushToastDownloader
     {
-        private IHttpClient _httpUtils;
+        private IHttpClient _httpClient;
 
-        public PushToastDownloader(IHttpClient httpUtils)
+        public PushToastDownloader(IHttpClient httpClient)
         {
-            _httpUtils = httpUtils;
+            _httpClient = httpClient;
         }
 
         public async Task<IEnumerable<PushToastData>> GetToastDataAsync()
@@ -31,7 +31,7 @@ namespace GaldaBex.Toasts
             uriBuilder.Query = "locale=en-US" + "&guid=" + UserInfo.GetAnonymousId();
             var uri = new Uri(uriBuilder.ToString());
 
-            var jsonToasts = await _httpUtils.GetJsonArrayAsync(uri).ConfigureAwait(false);
+            var jsonToasts = await _httpClient.GetJsonArrayAsync(uri).ConfigureAwait(false);
 
             // The query is deferred, so parsing and image downloads run each time the result is
             // enumerated.
@@ -105,7 +105,7 @@ namespace GaldaBex.Toasts
 
             // Creates a new temp file for every image on every fetch.
             var localPath = Path.GetTempFileName();
-            await _httpUtils.DownloadFileAsync(uri, localPath).ConfigureAwait(false);
+            await _httpClient.DownloadFileAsync(uri, localPath).ConfigureAwait(false);
             return localPath;
         }
     }

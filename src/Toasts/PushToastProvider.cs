@@ -65,8 +65,8 @@ namespace GaldaBex.Toasts
         {
             try
             {
-                var __pushToastData = await _downloader.GetToastDataAsync().ConfigureAwait(false);
-                foreach (var pushToast in FilterToastsByVendor(__pushToastData))
+                var pushToastData = await _downloader.GetToastDataAsync().ConfigureAwait(false);
+                foreach (var pushToast in FilterToastsByVendor(pushToastData))
                 {
                     if (IsTimely(pushToast))
                     {

@@ -13,7 +13,7 @@ namespace GaldaBex.Toasts
         private IAppContext _appCtx;
         private Boundaries.IFilesystem _filesystem;
 
-        private string _notificationHistoryFile => _appCtx.SharedDataFolderPath + "/notif_history";
+        private string NotificationHistoryFile => _appCtx.SharedDataFolderPath + "/notif_history";
 
         public ToastHistory(IAppContext appCtx, Boundaries.IFilesystem filesystem)
         {
@@ -25,26 +25,26 @@ namespace GaldaBex.Toasts
         {
             // A missing, empty or unparsable history file counts as an empty history, so the next
             // write replaces it.
-            if (!JsonArray.TryParse(_filesystem.ReadAllText(_notificationHistoryFile), out JsonArray toastHistory))
+            if (!JsonArray.TryParse(_filesystem.ReadAllText(NotificationHistoryFile), out JsonArray toastHistory))
                 toastHistory = new JsonArray();
 
             // Non-string entries are skipped when reading but kept when the array is written back.
-            var toastsIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
-            if (toastsIds.Any(tid => tid.Equals(toastId, StringComparison.OrdinalIgnoreCase)))
+            var toastIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
+            if (toastIds.Any(tid => tid.Equals(toastId, StringComparison.OrdinalIgnoreCase)))
                 return;
 
             toastHistory.Add(JsonValue.CreateStringValue(toastId));
-            _filesystem.WriteAllText(_notificationHistoryFile, toastHistory.Stringify());
+            _filesystem.WriteAllText(NotificationHistoryFile, toastHistory.Stringify());
         }
 
         public bool HasShown(string toastId)
         {
             // An unreadable history means nothing counts as shown.
-            if (!JsonArray.TryParse(_filesystem.ReadAllText(_notificationHistoryFile), out JsonArray toastHistory))
+            if (!JsonArray.TryParse(_filesystem.ReadAllText(NotificationHistoryFile), out JsonArray toastHistory))
                 return false;
 
-            var toastsIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
-            return toastsIds.Any(s => s.Equals(toastId, comparisonType: StringComparison.OrdinalIgnoreCase));
+            var toastIds = from jv in toastHistory where jv.ValueType == JsonValueType.String select jv.GetString();
+            return toastIds.Any(s => s.Equals(toastId, comparisonType: StringComparison.OrdinalIgnoreCase));
         }
     }
 }

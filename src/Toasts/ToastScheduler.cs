@@ -142,14 +142,14 @@ namespace GaldaBex.Toasts
                 {
                     // True here means the toast was already shown, so the caller drops it instead
                     // of requeueing it.
-                    var canShowToast = !toastData.IgnoreHistory && _toastHistory.HasShown(toastData.ID);
-                    if (!canShowToast && _notifCreator.ShowToast(toastData))
+                    var shown = !toastData.IgnoreHistory && _toastHistory.HasShown(toastData.ID);
+                    if (!shown && _notifCreator.ShowToast(toastData))
                     {
                         _toastHistory.RememberShown(toastData.ID);
-                        canShowToast = true;
+                        shown = true;
                     }
                     mtx.ReleaseMutex();
-                    return canShowToast;
+                    return shown;
                 }
                 else return false;
             }

@@ -170,9 +170,7 @@ namespace GaldaBex
             try
             {
                 // A missing key yields null from the indexer; only a wrong type reaches the catch.
-                var style = (Style)theme[resName];
-
-                return style;
+                return (Style)theme[resName];
             }
             catch (InvalidCastException)
             {

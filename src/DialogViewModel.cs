@@ -34,7 +34,7 @@ namespace GaldaBex
         /// <summary>
         /// True only when the context lists two or more products; zero or one gives false.
         /// </summary>
-        public bool SupportMultipleProduct { get { return (_appContext.ProductInfoList.Count > 1) ? true : false; } }
+        public bool SupportMultipleProduct { get { return _appContext.ProductInfoList.Count > 1; } }
 
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -52,7 +52,7 @@ namespace GaldaBex
             if (string.IsNullOrEmpty(pfn)) return new Version();
             try
             {
-                return GaldaBex.Utils.VersionEx.ConvertStringToVersion(NativeMethods.PackageInfo_GetPackageVersion(_inst, pfn));
+                return VersionEx.ConvertStringToVersion(NativeMethods.PackageInfo_GetPackageVersion(_inst, pfn));
             }
             catch (EntryPointNotFoundException) { }
             // A missing export also falls back to version 0.0.

@@ -221,8 +221,7 @@ namespace GaldaBex
         {
             get
             {
-                UpdateStatus _currentStatus = _driverUpdateStatus;
-                if (_currentStatus == UpdateStatus.Downloading || _currentStatus == UpdateStatus.Installing)
+                if (_driverUpdateStatus == UpdateStatus.Downloading || _driverUpdateStatus == UpdateStatus.Installing)
                 {
                     return ResourceUtils.GetResourceStyle("InstallingButtonStyle");
                 }
@@ -393,8 +392,7 @@ namespace GaldaBex
             {
                 using (var appUpdater = new AppUpdater(_appContext))
                 {
-                    string _updateVersion = appUpdater.GetUpdateVersion(appId);
-                    _appLatestVersion = VersionEx.ConvertStringToVersion(_updateVersion);
+                    _appLatestVersion = VersionEx.ConvertStringToVersion(appUpdater.GetUpdateVersion(appId));
                     // These notifications are raised from the worker thread; only the
                     // update-available flag and the command refresh below go through the
                     // dispatcher.
@@ -434,8 +432,7 @@ namespace GaldaBex
             {
                 using (var driverUpdater = new DriverUpdater(_appContext))
                 {
-                    string _updateVersion = driverUpdater.GetUpdateVersion(catFilename);
-                    _driverLatestVersion = VersionEx.ConvertStringToVersion(_updateVersion);
+                    _driverLatestVersion = VersionEx.ConvertStringToVersion(driverUpdater.GetUpdateVersion(catFilename));
                     NotifyPropertyChanged("IsLatestDriverInstalled");
                     IsLatestDriverVersionRetrieved = true;
                     NotifyPropertyChanged("IsLatestDriverVersionRetrieved");
@@ -637,8 +634,7 @@ namespace GaldaBex
         /// </summary>
         private void HandleDriverUpdateCompleted(String catFilename)
         {
-            Dispatcher currentDispatcher = Dispatcher.CurrentDispatcher;
-            currentDispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
+            Dispatcher.CurrentDispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
             {
                 // Short pause so the new driver is visible in the driver store before its version
                 // is read.
@@ -668,7 +664,7 @@ namespace GaldaBex
             try
             {
                 // The app is started through its protocol name; a launch failure is ignored.
-                bool success = await Windows.System.Launcher.LaunchUriAsync(new Uri(_productInfo.App.ProtocolName + ":"));
+                await Windows.System.Launcher.LaunchUriAsync(new Uri(_productInfo.App.ProtocolName + ":"));
             }
             catch (Exception)
             {

@@ -35,14 +35,13 @@ namespace GaldaBex
         {
             if(!base.IsBusy)
                 base.RunWorkerAsync();
-            return;
         }
 
         /// <summary>
-        /// Hides the base CancelAsync name; calling through a BackgroundWorker reference still
-        /// reaches the base method.
+        /// Asks for cancellation through the base CancelAsync; DoWork sees it between the download
+        /// and the install.
         /// </summary>
-        new public void CancelUpdate()
+        public void CancelUpdate()
         {
             if (base.WorkerSupportsCancellation)
                 base.CancelAsync();
@@ -75,8 +74,7 @@ namespace GaldaBex
                 // Attempt to Download the installer
                 if(!updater.Download(_updateFilename))
                 {
-                    var args = new CancelEventArgs();
-                    DownloadFailure?.Invoke(sender, args);
+                    DownloadFailure?.Invoke(sender, new CancelEventArgs());
                     return;
                 }
 

@@ -77,15 +77,13 @@ namespace GaldaBex.Boundaries
 
         public Version GetFileVersion(string path)
         {
-            {
-                Version version;
+            Version version;
 
-                // FileVersion can be null or not parseable; both fall through to the 0.0 result
-                // below.
-                if (Version.TryParse(FileVersionInfo.GetVersionInfo(path).FileVersion, out version))
-                {
-                    return version;
-                }
+            // FileVersion can be null or not parseable; both fall through to the 0.0 result
+            // below.
+            if (Version.TryParse(FileVersionInfo.GetVersionInfo(path).FileVersion, out version))
+            {
+                return version;
             }
 
             // new Version() is 0.0, which callers compare against to mean "no version".

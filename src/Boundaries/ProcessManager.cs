@@ -87,15 +87,13 @@ namespace GaldaBex.Boundaries
         {
             Screen screen = Screen.PrimaryScreen;
 
-            {
-                NativeMethods.Rect rect;
-                NativeMethods.GetWindowRect(NativeMethods.GetForegroundWindow(), out rect);
-                // Win32 gives edges and Rectangle needs a size, so width is right minus left: 100
-                // to 2020 gives 1920.
-                Rectangle foregroundWindow = new Rectangle(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);
+            NativeMethods.Rect rect;
+            NativeMethods.GetWindowRect(NativeMethods.GetForegroundWindow(), out rect);
+            // Win32 gives edges and Rectangle needs a size, so width is right minus left: 100
+            // to 2020 gives 1920.
+            Rectangle foregroundWindow = new Rectangle(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);
 
-                return foregroundWindow.Contains(screen.Bounds);
-            }
+            return foregroundWindow.Contains(screen.Bounds);
         }
 
         private void BringWindowToForeground(IntPtr handle)

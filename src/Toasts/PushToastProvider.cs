@@ -40,7 +40,7 @@ namespace GaldaBex.Toasts
         private static TimeSpan GetSchedulerPeriod()
         {
             var envVar = Environment.GetEnvironmentVariable("CYRELIN_FAST_HEARTBEAT");
-            if (envVar != null && envVar == "TRUE")
+            if (envVar == "TRUE")
             {
                 //1min
                 return new TimeSpan(0, 1, 0);

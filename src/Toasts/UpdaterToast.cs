@@ -53,7 +53,7 @@ namespace GaldaBex.Toasts
         private static TimeSpan GetSchedulerPeriod()
         {
             var envVar = Environment.GetEnvironmentVariable("CYRELIN_FAST_HEARTBEAT");
-            if (envVar != null && envVar == "TRUE")
+            if (envVar == "TRUE")
             {
                 //1min
                 return new TimeSpan(0, 1, 0);
@@ -88,7 +88,7 @@ namespace GaldaBex.Toasts
 
         private UpdateDetails UpdateFromProduct(ProductInfo p)
         {
-            var installedAppVersion = _pkgInfo.GetPackageVersion(p.App.PackageName); ;
+            var installedAppVersion = _pkgInfo.GetPackageVersion(p.App.PackageName);
             var updatedAppVersion = VersionEx.ConvertStringToVersion(_appUpdater.GetUpdateVersion(p.ProductId));
 
             // A version of 0.0 means not installed, so an uninstalled app never counts as having
